@@ -1,0 +1,10 @@
+namespace GhostlyAi
+{
+    public class Stateupdate : JsonMessage
+    {
+        /// <summary>
+        /// Solver reads Map.Teleports and You from a Gamestate user context.
+        /// </summary>
+        public Gamestate Gamestate { get; set; }
+    }
+}

@@ -33,7 +33,7 @@ namespace GhostlyAi
             try
             {
                 Console.WriteLine("Connecting: " + host);
-                client.Connect(host, 54321);
+                client.Connect(host, port);
                 Thread.Sleep(100);
                 if (client.Connected)
                 {
@@ -41,9 +41,10 @@ namespace GhostlyAi
                     StreamReader reader = new StreamReader(client.GetStream(), Encoding.UTF8);
                     Console.WriteLine("Connected!");
                     Write("NAME " + name);
-                    while (client.Connected)
+                    // ReadLine returns null once the server closes the connection, which ends the loop.
+                    string json;
+                    while ((json = reader.ReadLine()) != null)
                     {
-                        var json = reader.ReadLine();
                         var message = JsonConvert.DeserializeObject<JsonMessage>(json);
                         switch (message.Messagetype)
                         {
@@ -571,16 +572,16 @@ namespace GhostlyAi
                 Console.WriteLine("wtf?");
             }
 
-            // Edges wrap around. At Y == 0, a step to a larger Y crosses the top edge, so it is
-            // still sent as UP. The same holds for the other three edges. The plain less-than and
-            // greater-than tests come first, so a normal step never takes the wrap branch.
-            if (nextTile.Y < gamestate.You.Y || (gamestate.You.Y == 0 && nextTile.Y > gamestate.You.Y))
+            // Edges wrap around. A plain step differs by exactly 1; a wrap goes between 0 and the
+            // last index, so from Y == 0 a step to the last row crosses the top edge and is UP,
+            // and from the last row a step to row 0 is DOWN. The same holds for X.
+            if (nextTile.Y == gamestate.You.Y - 1 || (gamestate.You.Y == 0 && nextTile.Y == gamestate.Map.Height - 1))
                 Write("UP");
-            else if (nextTile.Y > gamestate.You.Y || (gamestate.You.Y == gamestate.Map.Height -1 && nextTile.Y < gamestate.You.Y))
+            else if (nextTile.Y == gamestate.You.Y + 1 || (gamestate.You.Y == gamestate.Map.Height - 1 && nextTile.Y == 0))
                 Write("DOWN");
-            else if (nextTile.X < gamestate.You.X || (gamestate.You.X == 0 && nextTile.X > gamestate.You.X))
+            else if (nextTile.X == gamestate.You.X - 1 || (gamestate.You.X == 0 && nextTile.X == gamestate.Map.Width - 1))
                 Write("LEFT");
-            else if (nextTile.X > gamestate.You.X || (gamestate.You.X == gamestate.Map.Width - 1 && nextTile.X < gamestate.You.X))
+            else if (nextTile.X == gamestate.You.X + 1 || (gamestate.You.X == gamestate.Map.Width - 1 && nextTile.X == 0))
                 Write("RIGHT");
             else
             {

@@ -33,7 +33,7 @@ namespace GhostlyAi.Tests
         public bool Pending { get { return _listener.Pending(); } }
 
         /// <summary>
-        /// Runs the client and accepts its connection.
+        /// Runs the client, accepts its connection and checks the name it greets with.
         /// </summary>
         public void Start(Action client)
         {
@@ -44,15 +44,15 @@ namespace GhostlyAi.Tests
             _client = accept.Result;
             _stream = _client.GetStream();
             _stream.ReadTimeout = 30000;
+            Assert.Equal("NAME Torroza", Read("NAME Torroza".Length));
         }
 
         public void StartTorroza()
         {
             Start(() => new Torroza().Start("127.0.0.1", Port, "Torroza"));
-            Assert.Equal("NAME Torroza", Read("NAME Torroza".Length));
         }
 
-        public string Read(int count)
+        private string Read(int count)
         {
             var buffer = new byte[count];
             var read = 0;

@@ -16,7 +16,6 @@ namespace GhostlyAi.Tests
             using (var server = new GameServer())
             {
                 server.Start(() => RunMain("127.0.0.1", server.Port.ToString()));
-                Assert.Equal("NAME Torroza", server.Read(12));
                 server.Close();
             }
         }
@@ -31,7 +30,6 @@ namespace GhostlyAi.Tests
                 try
                 {
                     server.Start(() => RunMain());
-                    Assert.Equal("NAME Torroza", server.Read(12));
                     server.Close();
                 }
                 finally

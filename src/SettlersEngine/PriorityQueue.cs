@@ -99,19 +99,21 @@ namespace SettlersEngine
         public void Update(T item)
         {
             var count = InnerList.Count;
-            var step = item.Index - 1;
-            // Moves the item one list slot at a time, first toward the front while its predecessor
-            // compares greater, then toward the back.
+            var step = (item.Index - 1) / 2;
+            // Moves the item through the heap, first up while its parent compares greater, then
+            // down while its smaller child compares smaller.
             while (step >= 0 && OnCompare(step, item.Index) > 0)
             {
                 SwitchElements(step, item.Index);
-                step = item.Index - 1;
+                step = (item.Index - 1) / 2;
             }
-            step = item.Index + 1;
+            step = 2 * item.Index + 1;
+            if (step + 1 < count && OnCompare(step + 1, step) < 0) step++;
             while (step < count && OnCompare(step, item.Index) < 0)
                 {
                     SwitchElements(step, item.Index);
-                    step = item.Index + 1;
+                    step = 2 * item.Index + 1;
+                    if (step + 1 < count && OnCompare(step + 1, step) < 0) step++;
                 }
         }
 

@@ -153,13 +153,15 @@ namespace GhostlyAi
         }
 
         /// <summary>
-        /// Wrapped neighbours differ by Width-1 or Height-1, so this version throws for them unless
-        /// that difference is 1 or 2. Solver overrides it.
+        /// Wrapped neighbours differ by Width-1 or Height-1, so each difference is taken the short
+        /// way round the edge. Solver overrides it.
         /// </summary>
         protected virtual double NeighborDistance(PathNode inFrom, PathNode inTo, PathNode endPathNode, TUserContext inUserContext)
         {
             int dx = Math.Abs(inFrom.X - inTo.X);
             int dy = Math.Abs(inFrom.Y - inTo.Y);
+            dx = Math.Min(dx, Width - dx);
+            dy = Math.Min(dy, Height - dy);
 
             switch (dx + dy)
             {

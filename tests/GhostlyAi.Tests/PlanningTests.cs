@@ -34,19 +34,31 @@ namespace GhostlyAi.Tests
             Assert.Equal(new[] { 0, 7, 6 }, acrossTheEdge.Select(t => t.X));
 
             Assert.Null(solver.Search(new Point(1, 1), new Point(3, 6), gamestate));
+
+            var plain = new SpatialAStar<Tile, Gamestate>(map.GetTileMap());
+            Assert.Equal(new[] { 7, 6 }, plain.Search(new Point(0, 4), new Point(6, 4), gamestate).Select(t => t.X));
         }
 
         [Fact]
-        public void PriorityQueuePopsInAscendingOrderOfF()
+        public void PriorityQueuePopsInAscendingOrderOfFAlsoAfterAnUpdate()
         {
             var queue = new PriorityQueue<SpatialAStar<Tile, Gamestate>.PathNode>(
                 new SpatialAStar<Tile, Gamestate>.PathNode(0, 0, null));
-            foreach (var f in new[] { 5, 3, 8, 1, 9, 2, 7, 4, 6 })
-                queue.Push(new SpatialAStar<Tile, Gamestate>.PathNode(0, 0, null) { F = f });
+            var nodes = new[] { 5, 3, 8, 1, 9, 2, 7, 4, 6 }
+                .Select(f => new SpatialAStar<Tile, Gamestate>.PathNode(0, 0, null) { F = f }).ToList();
+            nodes.ForEach(n => queue.Push(n));
 
-            var popped = Enumerable.Range(0, 9).Select(i => queue.Pop().F);
+            var popped = Enumerable.Range(0, 9).Select(i => queue.Pop().F).ToList();
 
             Assert.Equal(new double[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 }, popped);
+
+            nodes.ForEach(n => queue.Push(n));
+            nodes[4].F = 2.5;
+            queue.Update(nodes[4]);
+
+            popped = Enumerable.Range(0, 9).Select(i => queue.Pop().F).ToList();
+
+            Assert.Equal(new[] { 1, 2, 2.5, 3, 4, 5, 6, 7, 8 }, popped);
         }
 
         [Fact]

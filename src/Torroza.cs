@@ -87,6 +87,10 @@ namespace GhostlyAi
                 Console.WriteLine(e.ToString());
                 Console.ReadKey();
             }
+            finally
+            {
+                client.Close();
+            }
         }
 
         /// <summary>
@@ -287,8 +291,7 @@ namespace GhostlyAi
                 GoTo(gamestate, _target.ElementAt(0));
                 _target.RemoveAt(0);
             }
-
-            GoRandom();
+            else GoRandom();
             if (_sw.ElapsedMilliseconds > 80) Console.WriteLine("Hva tok for lang tid?");
         }
 

@@ -91,7 +91,7 @@ namespace GhostlyAi.Tests
         public string ReadMove()
         {
             var text = "";
-            var buffer = new byte[64];
+            var buffer = new byte[1];
             while (true)
             {
                 var word = Moves.FirstOrDefault(m => text.StartsWith(m, StringComparison.Ordinal));
@@ -103,12 +103,14 @@ namespace GhostlyAi.Tests
         }
 
         /// <summary>
-        /// Closes the connection and checks that the client returns.
+        /// Closes the server's side of the connection, checks that the client returns, and gives
+        /// what it wrote after the last move that was read.
         /// </summary>
-        public void Close()
+        public string Close()
         {
-            _client.Close();
+            _client.Client.Shutdown(SocketShutdown.Send);
             Assert.True(_run.Wait(TimeSpan.FromSeconds(60)), "the client did not return after the server closed");
+            return new System.IO.StreamReader(_stream).ReadToEnd();
         }
 
         public void Dispose()

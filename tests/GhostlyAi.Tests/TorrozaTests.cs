@@ -65,6 +65,26 @@ namespace GhostlyAi.Tests
             }
         }
 
+        // The second update's two pellets tie, and the tie-break's narrower scan finds neither of
+        // them, so the turn falls back to the first update's target.
+        [Fact]
+        public void TheFallbackToTheOldTargetAnswersWithOneMove()
+        {
+            using (var server = new GameServer())
+            {
+                server.StartTorroza();
+                Assert.Equal("LEFT", server.Update(false,
+                    "||||||||||||||||||||||||||||||",
+                    "|__._________._Y_________.___|",
+                    "||||||||||||||||||||||||||||||"));
+                server.Update(false,
+                    "||||||||||||||||||||||||||||||",
+                    "|__.__________Y__________.___|",
+                    "||||||||||||||||||||||||||||||");
+                Assert.Equal("", server.Close());
+            }
+        }
+
         [Fact]
         public void ASuperPelletWithinReachIsChosenOverNearerPellets()
         {

@@ -424,8 +424,7 @@ namespace GhostlyAi
             {
                 var tiles = GetTilesOfType(TileType.Pellet);
                 // Picks the pellet that maximises our heuristic minus the mean opponent heuristic.
-                // Dividing by Others.Count is floating-point division, so with no opponents the
-                // mean is NaN, no tile passes the comparison, and _target is left unchanged.
+                // With no opponents the sum is 0 and the divisor is held at 1, so the mean is 0.
                 double dis = -999;
 
                 Tile closest = null;
@@ -433,7 +432,7 @@ namespace GhostlyAi
                 {
                     var h = _aStar.Heuristic(new Point(gamestate.You.X, gamestate.You.Y), new Point(tile.X, tile.Y), gamestate);
                     var y = gamestate.Others.Sum(player => _aStar.Heuristic(new Point(player.X, player.Y), new Point(tile.X, tile.Y), gamestate));
-                    y /= gamestate.Others.Count;
+                    y /= Math.Max(1, gamestate.Others.Count);
                     var x = h - y;
                     if (x > dis)
                     {
@@ -884,7 +883,8 @@ namespace GhostlyAi
             var list = new List<Tuple<Tile, double>>();
             
             // The recursion radius behind a teleport is the largest amount by which the square ran
-            // past any map edge.
+            // past any map edge, counted two less past the right and bottom edges. That shrinks the
+            // radius on each pass between tunnels on neighbouring rows, which ends the recursion there.
             var max = new List<int>{rx,rxx,ry,ryy}.Max();
 
             for (var x = startX; x <= endX; x++)

@@ -134,8 +134,8 @@ namespace GhostlyAi.Tests
             }
         }
 
-        // The pellets past the right edge lie beyond the scan's reach, and SetTarget picks one of
-        // them only when there is an opponent to weigh against.
+        // The pellets past the right edge lie beyond the scan's reach, so SetTarget picks one of
+        // them, weighed against the opponent.
         [Theory]
         [InlineData("RIGHT", new[]
         {

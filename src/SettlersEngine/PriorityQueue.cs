@@ -102,7 +102,7 @@ namespace SettlersEngine
             var step = (item.Index - 1) / 2;
             // Moves the item through the heap, first up while its parent compares greater, then
             // down while its smaller child compares smaller.
-            while (step >= 0 && OnCompare(step, item.Index) > 0)
+            while (item.Index > 0 && OnCompare(step, item.Index) > 0)
             {
                 SwitchElements(step, item.Index);
                 step = (item.Index - 1) / 2;

@@ -277,16 +277,16 @@ namespace GhostlyAi
                             tempP = 10;
                         var tentativePoints = _mRuntimeGrid[current].UserContext.Points + tempP;
                     
-                    bool tentativeIsBetter, alreadyInOpenSet = false;
+                    bool tentativeIsBetter, addedToOpenSet = false;
 
-					// A node not yet open always takes the new path. alreadyInOpenSet is set true
+					// A node not yet open always takes the new path. addedToOpenSet is set true
 					// exactly in this case, so the node is pushed once, and later improvements go
 					// through Update.
 					if (!_mOpenSet.Contains(neighbourNode))
 					{
 				        _mOpenSet.Add(neighbourNode);
 						tentativeIsBetter = true;
-				        alreadyInOpenSet = true;
+				        addedToOpenSet = true;
 					}
 					else if (tentativeG < _mRuntimeGrid[neighbourNode].G)
 					{
@@ -317,7 +317,7 @@ namespace GhostlyAi
 				        _mRuntimeGrid[neighbourNode].UserContext.F =
 				            _mRuntimeGrid[neighbourNode].F;
                         _mRuntimeGrid[neighbourNode].UserContext.Points = tentativePoints;
-				        if (alreadyInOpenSet) _mOrderedOpenSet.Push(neighbourNode);
+				        if (addedToOpenSet) _mOrderedOpenSet.Push(neighbourNode);
 				        else _mOrderedOpenSet.Update(neighbourNode);
 				    }
 				}

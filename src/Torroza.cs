@@ -132,8 +132,8 @@ namespace GhostlyAi
             foreach (var tele in teleports)
             {
                 // Only the first tile of each pair is tested for reachability.
-                var xx = aStar.Search(new Point(gamestate.You.X, gamestate.You.Y), new Point(tele.Item1.X, tele.Item1.Y), gamestate);
-                if (xx != null)
+                var plan = aStar.Search(new Point(gamestate.You.X, gamestate.You.Y), new Point(tele.Item1.X, tele.Item1.Y), gamestate);
+                if (plan != null)
                     _teleports.Add(tele);
             }
         }
@@ -235,9 +235,9 @@ namespace GhostlyAi
             }
             else
             {
-                var temp = _aStar.Search(new Point(gamestate.You.X, gamestate.You.Y),
+                var plan = _aStar.Search(new Point(gamestate.You.X, gamestate.You.Y),
                     new Point(_target.Last().X, _target.Last().Y), gamestate);
-                if (temp != null) _target = temp.ToList();
+                if (plan != null) _target = plan.ToList();
                 if (_target == null || !_target.Any()) SetTarget(gamestate);
                 superPelletTilePath.Add(new Tuple<List<Tile>, int>(_target, 0));
             }
@@ -412,9 +412,9 @@ namespace GhostlyAi
 
         private void SetTarget(Gamestate gamestate)
         {
-            var hblb = 15;
+            var range = 15;
 
-            var shortesSuperPelletPath = GetBestPathToTileTypeWhereIclosest(gamestate, hblb, TileType.Pellet);
+            var shortesSuperPelletPath = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
             if (shortesSuperPelletPath.Any())
             {
                 var shortesPath = GetShortesBestPath(shortesSuperPelletPath.ToList());
@@ -669,13 +669,13 @@ namespace GhostlyAi
                     return possiblePathToTileTypes[0].Item1;
                 for (var i = 0; i < possiblePathToTileTypes.Count; i++)
                 {
-                    var spep = possiblePathToTileTypes[i];
+                    var path = possiblePathToTileTypes[i];
                     Tile last = null;
-                    if (spep.Item1.Count > 1)
+                    if (path.Item1.Count > 1)
                     {
-                        last = spep.Item1[spep.Item1.Count - 2];
+                        last = path.Item1[path.Item1.Count - 2];
                     }
-                    var current = spep.Item1.Last();
+                    var current = path.Item1.Last();
                     var neighbors = GetNeighbors(current.X, current.Y);
                     foreach (var tile in neighbors.ToList())
                     {
@@ -726,9 +726,9 @@ namespace GhostlyAi
                     break;
                 }
 
-                var hm = heuristicValues.Max(p => p.Item2);
-                var hmm = heuristicValues.Where(p => p.Item2 == hm).ToList();
-                foreach (var tuple in hmm)
+                var maxHeuristic = heuristicValues.Max(p => p.Item2);
+                var farthest = heuristicValues.Where(p => p.Item2 == maxHeuristic).ToList();
+                foreach (var tuple in farthest)
                 {
                     var tp = tuple.Item1;
                     var playerIsCloser = false;
@@ -757,10 +757,10 @@ namespace GhostlyAi
                         {
                             foreach (var pathTile in plan)
                             {
-                                var DELETEME = heuristicValues.FirstOrDefault(o => o.Item1.X == pathTile.X && o.Item1.Y == pathTile.Y);
-                                if (DELETEME != null)
+                                var passedTile = heuristicValues.FirstOrDefault(o => o.Item1.X == pathTile.X && o.Item1.Y == pathTile.Y);
+                                if (passedTile != null)
                                 {
-                                    heuristicValues.Remove(DELETEME);
+                                    heuristicValues.Remove(passedTile);
                                 }
                             }
                         }
@@ -816,9 +816,9 @@ namespace GhostlyAi
         /// </summary>
         private void RemoveFalsePaths(Gamestate gamestate, List<Tuple<List<Tile>, int>> bestPathsTemp, List<Tuple<List<Tile>, int>> bestPaths)
         {
-            foreach (var tb in bestPathsTemp.ToList())
+            foreach (var path in bestPathsTemp.ToList())
             {
-                var pTile = tb.Item1.Last();
+                var pTile = path.Item1.Last();
                 var nearestPlayer = 9999d;
                 var nearestPlayerPoint = new Point(0, 0);
                 foreach (var player in gamestate.Others)
@@ -834,10 +834,10 @@ namespace GhostlyAi
                     new Point(pTile.X, pTile.Y), gamestate);
                 if (planToTile != null)
                 {
-                    if (planToTile.Count < tb.Item2)
+                    if (planToTile.Count < path.Item2)
                     {
-                        bestPaths.Remove(tb);
-                        bestPathsTemp.Remove(tb);
+                        bestPaths.Remove(path);
+                        bestPathsTemp.Remove(path);
                     }
                 }
             }
@@ -927,14 +927,14 @@ namespace GhostlyAi
         /// </summary>
         private List<Tile> GetNeighbors(int x, int y)
         {
-            var nabo = new List<Tile>
+            var neighbors = new List<Tile>
             {
                 x-1 < 0 ? _map[_map.GetLength(0)-1,y] : _map[x-1,y],
                 x+1 >= _map.GetLength(0) ? _map[0, y] : _map[x+1, y],
                 y-1 < 0 ? _map[x,_map.GetLength(1)-1] : _map[x,y-1],
                 y+1 >= _map.GetLength(1) ? _map[x,0] : _map[x,y+1]
             };
-            return nabo;
+            return neighbors;
         }
 
         private List<Tuple<LinkedList<Tile>, int>> GetPathToTileType(Gamestate gamestate, params TileType[] tiles)
@@ -1016,8 +1016,8 @@ namespace GhostlyAi
         /// </summary>
         private void Write(string message)
         {
-            var asen = new ASCIIEncoding();
-            byte[] byteArray = asen.GetBytes(message);
+            var encoding = new ASCIIEncoding();
+            byte[] byteArray = encoding.GetBytes(message);
             _writer.Write(byteArray, 0, byteArray.Length);
         }
     }

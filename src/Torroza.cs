@@ -177,17 +177,17 @@ namespace GhostlyAi
 
             var neighbors = new List<Tile>();
             var allNeighbors = new List<Tile>();
-            var superPelletTilePath = new List<Tuple<List<Tile>, int>>();
+            var tilePaths = new List<Tuple<List<Tile>, int>>();
 
             // Replan when there is no target, when IsValid rejects it, or when fewer than
             // Recalcpath (6) tiles are left. Otherwise the current target is searched again from
             // the new position.
             if (_target == null || !IsValid(gamestate) || _target.Count < Recalcpath)
             {
-                superPelletTilePath = GetBestPathToTileTypeWhereIclosest(gamestate, 15, TileType.SuperPellet);
-                if (superPelletTilePath.Any())
+                tilePaths = GetBestPathToTileTypeWhereIclosest(gamestate, 15, TileType.SuperPellet);
+                if (tilePaths.Any())
                 {
-                    var shortesSuperPelletPath = GetShortesBestPath(superPelletTilePath.ToList());
+                    var shortesSuperPelletPath = GetShortesBestPath(tilePaths.ToList());
                     if (shortesSuperPelletPath.Any())
                     {
                         _target = shortesSuperPelletPath;
@@ -202,8 +202,8 @@ namespace GhostlyAi
 
                 var range = _range;
                 var rangeMinus = 4;
-                superPelletTilePath = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
-                while (superPelletTilePath.Count == 0)
+                tilePaths = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
+                while (tilePaths.Count == 0)
                 {
                     if (_sw.ElapsedMilliseconds > 90)
                     {
@@ -217,17 +217,17 @@ namespace GhostlyAi
                     {
                         rangeMinus--;
                     }
-                    superPelletTilePath = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
+                    tilePaths = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
                     // Widening stops once the square of side 2*range+1 has at least as many cells
                     // as the map. For example, range 12 gives 25*25 = 625 cells, which covers a
                     // 20x30 map (600 cells). If no pellet path exists even then, SetTarget
                     // supplies one with a score of 0.
                     if (Math.Min((range * 2 + 1) * (range * 2 + 1), _map.Length) == _map.Length)
                     {
-                        if (superPelletTilePath.Count == 0)
+                        if (tilePaths.Count == 0)
                         {
                             SetTarget(gamestate);
-                            superPelletTilePath.Add(new Tuple<List<Tile>, int>(_target, 0));
+                            tilePaths.Add(new Tuple<List<Tile>, int>(_target, 0));
                         }
                         break;
                     }
@@ -239,13 +239,13 @@ namespace GhostlyAi
                     new Point(_target.Last().X, _target.Last().Y), gamestate);
                 if (plan != null) _target = plan.ToList();
                 if (_target == null || !_target.Any()) SetTarget(gamestate);
-                superPelletTilePath.Add(new Tuple<List<Tile>, int>(_target, 0));
+                tilePaths.Add(new Tuple<List<Tile>, int>(_target, 0));
             }
 
-            if (superPelletTilePath.Any())
+            if (tilePaths.Any())
             {
-                var shortesSuperPelletPath = GetShortesPath(superPelletTilePath, gamestate);
-                if (shortesSuperPelletPath != null && shortesSuperPelletPath.Any())
+                var bestPath = GetShortesPath(tilePaths, gamestate);
+                if (bestPath != null && bestPath.Any())
                 {
                     if (_target != null && _target.Any())
                     {
@@ -257,13 +257,13 @@ namespace GhostlyAi
                             // Keeps whichever path has the better Points*2/G ratio at its end
                             // tile. For example, Points 10 with G 5 gives 4.0, which beats Points
                             // 3 with G 2 at 3.0. On a tie the new candidate wins.
-                            if ((_target.Last().Points*2.0/_target.Last().G) > (shortesSuperPelletPath.Last().Points*2.0/shortesSuperPelletPath.Last().G)) shortesSuperPelletPath = _target;
-                            else _target = shortesSuperPelletPath;
+                            if ((_target.Last().Points*2.0/_target.Last().G) > (bestPath.Last().Points*2.0/bestPath.Last().G)) bestPath = _target;
+                            else _target = bestPath;
                         }
-                        else _target = shortesSuperPelletPath;
+                        else _target = bestPath;
                     }
-                    else _target = shortesSuperPelletPath;
-                    GoTo(gamestate, shortesSuperPelletPath.ElementAt(0));
+                    else _target = bestPath;
+                    GoTo(gamestate, bestPath.ElementAt(0));
                     var tick = _sw.ElapsedMilliseconds;
                     if (tick > 99) Console.WriteLine(_tick + ": " + tick + "Hva tok for lang tid?");
                     return;
@@ -300,21 +300,21 @@ namespace GhostlyAi
         /// we step to the first neighbour that is neither the planned step nor our previous
         /// position. Reading _lastPos[Count - 2] needs at least two recorded positions.
         /// </summary>
-        private List<Tile> NewShortesSafePath(Gamestate gamestate, Tile blidTile, List<Tile> shortesSafePath)
+        private List<Tile> NewShortesSafePath(Gamestate gamestate, Tile blindTile, List<Tile> shortesSafePath)
         {
             if (gamestate.Others.Any(p => p.Isdangerous))
             {
                 var planToExit = _aStar.Search(new Point(gamestate.You.X, gamestate.You.Y),
-                    new Point(blidTile.X, blidTile.Y), gamestate);
+                    new Point(blindTile.X, blindTile.Y), gamestate);
                 if (planToExit != null)
                 {
                     foreach (var player in gamestate.Others.Where(p => p.Isdangerous && p.Isdangerous))
                     {
-                        var planToBlidExit = _aStar.Search(new Point(player.X, player.Y),
+                        var opponentPlan = _aStar.Search(new Point(player.X, player.Y),
                             new Point(gamestate.You.X, gamestate.You.Y), gamestate);
-                        if (planToBlidExit != null)
+                        if (opponentPlan != null)
                         {
-                            if (planToBlidExit.Count < planToExit.Count*2)
+                            if (opponentPlan.Count < planToExit.Count*2)
                             {
                                 var neighbors = GetNeighbors(gamestate.You.X, gamestate.You.Y);
                                 foreach (var tile in neighbors.ToList())
@@ -414,10 +414,10 @@ namespace GhostlyAi
         {
             var range = 15;
 
-            var shortesSuperPelletPath = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
-            if (shortesSuperPelletPath.Any())
+            var pelletPaths = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
+            if (pelletPaths.Any())
             {
-                var shortesPath = GetShortesBestPath(shortesSuperPelletPath.ToList());
+                var shortesPath = GetShortesBestPath(pelletPaths.ToList());
                 if (shortesPath.Any()) _target = shortesPath;
             }
             else
@@ -471,12 +471,12 @@ namespace GhostlyAi
             return true;
         }
 
-        private List<Tile> GetShortesBestPath(List<Tuple<List<Tile>, int>> superPelletTilePath)
+        private List<Tile> GetShortesBestPath(List<Tuple<List<Tile>, int>> tilePaths)
         {
             // Takes the lowest F at the end tile, then the fewest tiles. Min throws on an empty
             // list, so callers check Any first.
-            var min = superPelletTilePath.Min(p => p.Item1.Last().F);
-            var best = superPelletTilePath.Where(p => p.Item1.Last().F == min).Select(o => o.Item1).ToList();
+            var min = tilePaths.Min(p => p.Item1.Last().F);
+            var best = tilePaths.Where(p => p.Item1.Last().F == min).Select(o => o.Item1).ToList();
             var minCount = best.Min(p => p.Count);
             var bestest = best.Where(p => p.Count == minCount).ToList();
             return bestest.Any()
@@ -598,12 +598,12 @@ namespace GhostlyAi
         /// </summary>
         private bool IsSafe(Tile nextTile, int range, Gamestate gamestate)
         {
-            var dangerusDirections = gamestate.Others.Where(p => p.Isdangerous)
+            var dangerousPositions = gamestate.Others.Where(p => p.Isdangerous)
                 .Select(player => new Point(player.X, player.Y)).ToList();
 
             var allNeighbors = new List<Tile>();
             var neighbors = new List<Tile>();
-            foreach (var d in dangerusDirections)
+            foreach (var d in dangerousPositions)
             {
                 allNeighbors.AddRange(GetNeighbors(d.X, d.Y));
                 neighbors.AddRange(GetNeighbors(d.X, d.Y));
@@ -694,9 +694,9 @@ namespace GhostlyAi
                     possiblePathToTileTypes[i] = new Tuple<List<Tile>, int>(possiblePathToTileTypes[i].Item1,
                         possibleTilePointCounter);
                 }
-                var countList = possiblePathToTileTypes.FirstOrDefault(shbap =>
-                    shbap.Item2 == possiblePathToTileTypes.Max(o => o.Item2));
-                return countList == null ? new List<Tile>() : countList.Item1;
+                var best = possiblePathToTileTypes.FirstOrDefault(p =>
+                    p.Item2 == possiblePathToTileTypes.Max(o => o.Item2));
+                return best == null ? new List<Tile>() : best.Item1;
             }
 
             return new List<Tile>();
@@ -716,7 +716,7 @@ namespace GhostlyAi
             // True when there are more than Hcorrections (5) candidates. In that case every
             // candidate lying on a found path is removed, so tiles passed on the way are not
             // searched on their own.
-            var heuristicValuesIsLow = heuristicValues.Count > Hcorrections;
+            var manyHeuristicValues = heuristicValues.Count > Hcorrections;
             while (heuristicValues.Any())
             {
                 // Stops adding paths once 80 ms of the turn are used. Paths already found are
@@ -753,7 +753,7 @@ namespace GhostlyAi
                     if (plan != null)
                     {
                         bestPaths.Add(new Tuple<List<Tile>, int>(plan.ToList(), plan.Count));
-                        if (heuristicValuesIsLow)
+                        if (manyHeuristicValues)
                         {
                             foreach (var pathTile in plan)
                             {
@@ -907,14 +907,14 @@ namespace GhostlyAi
                         var heuristic = _aStar.Heuristic(new Point(fromX, fromY), new Point(x, y), gamestate);
                         list.Add(new Tuple<Tile, double>(tile, heuristic));
                     }
-                    foreach (var teleports in _teleports)
+                    foreach (var teleport in _teleports)
                     {
-                        if (teleports.Item1.X == tile.X && teleports.Item1.Y == tile.Y)
+                        if (teleport.Item1.X == tile.X && teleport.Item1.Y == tile.Y)
                             list.AddRange(GetHeuristicValues(gamestate,max, tiles,
-                                teleports.Item2.X, teleports.Item2.Y));
-                        else if(teleports.Item2.X == tile.X && teleports.Item2.Y == tile.Y)
+                                teleport.Item2.X, teleport.Item2.Y));
+                        else if(teleport.Item2.X == tile.X && teleport.Item2.Y == tile.Y)
                             list.AddRange(GetHeuristicValues(gamestate, max, tiles,
-                                teleports.Item1.X, teleports.Item1.Y));
+                                teleport.Item1.X, teleport.Item1.Y));
                     }
                 }
             }

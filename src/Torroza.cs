@@ -187,7 +187,7 @@ namespace GhostlyAi
                 tilePaths = GetBestPathToTileTypeWhereIclosest(gamestate, 15, TileType.SuperPellet);
                 if (tilePaths.Any())
                 {
-                    var shortesSuperPelletPath = GetShortesBestPath(tilePaths.ToList());
+                    var shortesSuperPelletPath = GetShortesBestPath(tilePaths);
                     if (shortesSuperPelletPath.Any())
                     {
                         _target = shortesSuperPelletPath;
@@ -417,7 +417,7 @@ namespace GhostlyAi
             var pelletPaths = GetBestPathToTileTypeWhereIclosest(gamestate, range, TileType.Pellet);
             if (pelletPaths.Any())
             {
-                var shortesPath = GetShortesBestPath(pelletPaths.ToList());
+                var shortesPath = GetShortesBestPath(pelletPaths);
                 if (shortesPath.Any()) _target = shortesPath;
             }
             else
@@ -800,8 +800,7 @@ namespace GhostlyAi
 
             else
             {
-                var max = 0.0;
-                max = bestPathsCopy.Max(o => (o.Item1.Last().Points * 2.0 / o.Item1.Last().G));
+                var max = bestPathsCopy.Max(o => (o.Item1.Last().Points * 2.0 / o.Item1.Last().G));
                 bestPaths = bestPathsCopy.Where(o => (o.Item1.Last().Points * 2.0 / o.Item1.Last().G) == max).ToList();
                 bestPaths = bestPaths.Where(o => o.Item1.Last().Points ==
                                                    bestPaths.Max(o2 => o2.Item1.Last().Points)).ToList();

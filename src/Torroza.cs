@@ -111,7 +111,7 @@ namespace GhostlyAi
             //kanter vertikalt
             for (int i = 0; i < _map.GetLength(0); i++)
             {
-                // A row's first and last columns must both be Empty, Pellet or SuperPellet to form
+                // A column's top and bottom cells must both be Empty, Pellet or SuperPellet to form
                 // a pair.
                 if (_map[i, 0].TileType == TileType.Empty || _map[i, 0].TileType == TileType.Pellet || _map[i, 0].TileType == TileType.SuperPellet)
                     if (_map[i, _map.GetLength(1) - 1].TileType == TileType.Empty || _map[i, _map.GetLength(1) - 1].TileType == TileType.Pellet || _map[i, _map.GetLength(1) - 1].TileType == TileType.SuperPellet)
